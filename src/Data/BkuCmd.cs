@@ -354,3 +354,25 @@ public class BkuCmdStop : BaseCmdFinal
         return dialogResult;
     }
 }
+
+[DataContract]
+public class BkuCmdActivatePin : BaseCmd
+{
+    public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
+    {
+        var dlg = new PinDlg
+        {
+            WindowStartupLocation = WindowStartupLocation.CenterScreen,
+            Topmost = true
+        };
+        string pin = await dlg.ShowDialog<string>(owner);
+        if (pin != null && sc.activatePin(pin))
+        {
+            resp.responses.Add(new BkuRespActivatePin(Id));
+            return true;
+        }
+        resp.statusCode = 6;
+        resp.errorMsg = "Activate PIN failed";
+        return false;
+    }
+}
