@@ -67,10 +67,7 @@ public class Smartcard
                 slots.Add(slot);
             }
         }
-        if (!selectSlot(previous))
-        {
-            deselectSlot();
-        }
+        selectSlot(previous); // back to the slot selected before, if any
         return slots;
     }
 
