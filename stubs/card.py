@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the smart card (a device): connects to a vsmartcard-vpcd reader's port and answers the
-card's APDUs (see the README). Each key's RSA pair and self-signed certificate is made with openssl at the
-start, the chip ID is random, and it signs with `openssl pkeyutl`. Without --pin it is a new card.
+APDUs that src/Cards/Smartcard.cs sends (select, read, verify and activate the PIN, set the key, sign).
+Each key's RSA pair and self-signed certificate is made with openssl at the start, the chip ID is random,
+and it signs with `openssl pkeyutl`. Without --pin it is a new card.
 Usage: card.py PORT [--pin PIN] [--idlink FILE]"""
 import argparse, os, socket, struct, subprocess, tempfile, time
 
