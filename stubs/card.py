@@ -41,7 +41,7 @@ def answer(apdu):
         offset, content = p1 << 8 | p2, files.get(current)
         if content is None:
             return NOT_FOUND
-        return content[offset:offset + 256] + OK if offset < len(content) or offset == 0 else b'\x6b\x00'
+        return content[offset:offset + ((apdu[4] if len(apdu) == 5 else 0) or 256)] + OK if offset < len(content) or offset == 0 else b'\x6b\x00'
     if ins == 0x20:  # verify PIN
         if pin is None:
             return b'\x69\x84'

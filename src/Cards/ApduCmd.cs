@@ -139,7 +139,7 @@ public class ApduCmd
 
     public static byte[] arrayWithLen(byte[] data, bool forceLengthByte = false)
     {
-        byte[] ret = ((new DerOctetString(data)).GetEncoded()).Skip(1).ToArray();
+        byte[] ret = asn1Len(data, forceLengthByte).Concat(data).ToArray();
         return ret;
     }
 
@@ -254,6 +254,7 @@ public class ApduCmd
     {
         int length = 0;
         this.lc = null;
+        this.data = null;
 
         if (byteData == null)
         {
@@ -302,6 +303,12 @@ public class ApduCmd
         if (apduBytes.Length == 6 && apduBytes[4] == 0 && apduBytes[5] == 0)
         {
             r.le = new byte[2];
+            return r;
+        }
+
+        if (apduBytes.Length == 5 || (apduBytes.Length == 7 && apduBytes[4] == 0))
+        {
+            r.le = apduBytes.Skip(4).ToArray();
             return r;
         }
 

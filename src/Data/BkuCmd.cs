@@ -111,7 +111,7 @@ public class BkuCmdNop : BaseCmd
     {
         if (sleep.HasValue)
         {
-            System.Threading.Thread.Sleep(sleep.Value);
+            await Task.Delay(sleep.Value);
         }
         resp.responses.Add(new BkuRespNop(Id));
         return true;
@@ -335,6 +335,8 @@ public class BkuCmdSign : BaseCmd
             catch (Exception ex)
             {
                 MetaLogging.Instance().LogError("Exception showing browser viewer", ex);
+                resp.statusCode = 4;
+                resp.errorMsg = "Error signing data";
             }
         }
         catch (Exception)
