@@ -20,7 +20,8 @@ public class ApduTests
         cmd.setData("C000C1");
         Assert.Equal("00A4020C03C000C100", cmd.ToString());
         Assert.Throws<Exception>(() => cmd.assertEqual("00A4020C022F0200"));
-        Assert.Equal((0, 4), (ApduCmd.fromHexString("00B0000004").lcInt(), ApduCmd.fromHexString("00B0000004").leInt()));
+        ApduCmd readFour = ApduCmd.fromHexString("00B0000004");
+        Assert.Equal((0, 4), (readFour.lcInt(), readFour.leInt()));
     }
 
     [Fact]

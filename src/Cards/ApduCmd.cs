@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using Org.BouncyCastle.Asn1;
 using SolviDor.Logging;
 using System.Security.Cryptography;
 
