@@ -1,8 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
-using SolviDor.Logging;
-using System.Security.Cryptography;
 
 namespace RenvoDex.Cards;
 
@@ -138,8 +135,7 @@ public class ApduCmd
 
     public static byte[] arrayWithLen(byte[] data, bool forceLengthByte = false)
     {
-        byte[] ret = asn1Len(data, forceLengthByte).Concat(data).ToArray();
-        return ret;
+        return asn1Len(data, forceLengthByte).Concat(data).ToArray();
     }
 
     private static byte[] asn1Len(byte[] data, bool forceLengthByte = false)
@@ -251,7 +247,6 @@ public class ApduCmd
 
     public void setData(byte[] byteData)
     {
-        int length = 0;
         this.lc = null;
         this.data = null;
 
@@ -260,13 +255,12 @@ public class ApduCmd
             return;
         }
 
-        length = byteData.Length;
         if (byteData.Length == 0)
         {
             return;
         }
 
-        data = new byte[length];
+        data = new byte[byteData.Length];
         byteData.CopyTo(data, 0);
         lc = arrLen(data);
     }
@@ -311,35 +305,35 @@ public class ApduCmd
             return r;
         }
 
-        int lenLc = 0;
-        int lcLen = 0;
+        int dataLen = 0;
+        int dataOfs = 0;
         if (apduBytes[4] != 0)
         {
             r.lc = new byte[1] { apduBytes[4] };
-            lenLc = apduBytes[4];
-            lcLen = 5;
+            dataLen = apduBytes[4];
+            dataOfs = 5;
         }
         else
         {
             r.lc = new byte[3] { apduBytes[4], apduBytes[5], apduBytes[6] };
-            byte[] data = new byte[] { 0, 0, apduBytes[5], apduBytes[6] };
+            byte[] len = new byte[] { 0, 0, apduBytes[5], apduBytes[6] };
             if (BitConverter.IsLittleEndian)
             {
-                Array.Reverse(data);
+                Array.Reverse(len);
             }
 
-            lenLc = BitConverter.ToInt32(data, 0);
-            lcLen = 7;
+            dataLen = BitConverter.ToInt32(len, 0);
+            dataOfs = 7;
         }
 
-        r.data = apduBytes.Skip(lcLen).Take(lenLc).ToArray();
+        r.data = apduBytes.Skip(dataOfs).Take(dataLen).ToArray();
 
-        if (apduBytes.Length == lcLen + lenLc)
+        if (apduBytes.Length == dataOfs + dataLen)
         {
             return r;
         }
 
-        int ofs = lcLen + lenLc;
+        int ofs = dataOfs + dataLen;
 
         if (apduBytes.Length == ofs)
         {
