@@ -1,5 +1,4 @@
 using System;
-using SolviDor.Logging;
 
 namespace RenvoDex.Cards;
 

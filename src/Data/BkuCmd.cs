@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Avalonia.Controls;
 using SolviDor.Logging;
-using System.Net.Sockets;
 using RenvoDex.Views;
 using RenvoDex.Cards;
 
@@ -288,12 +287,12 @@ public class BkuCmdSign : BaseCmd
         if (!sc.IsSelected)
         {
             // Show selection dialog to select one of the available cards
-            var dlg1 = new SelectCardsDlg(sc)
+            var dlg = new SelectCardsDlg(sc)
             {
                 WindowStartupLocation = WindowStartupLocation.CenterScreen,
                 Topmost = true
             };
-            dialogResult = await dlg1.ShowDialog<bool?>(owner);
+            dialogResult = await dlg.ShowDialog<bool?>(owner);
             if (dialogResult != true)
             {
                 resp.statusCode = 4;
@@ -312,17 +311,17 @@ public class BkuCmdSign : BaseCmd
 
             try
             {
-                BrowserViewer b = new BrowserViewer(this, sc)
+                BrowserViewer viewer = new BrowserViewer(this, sc)
                 {
                     WindowStartupLocation = WindowStartupLocation.CenterScreen,
                     Topmost = true
                 };
 
-                dialogResult = await b.ShowDialog<bool?>(owner);
+                dialogResult = await viewer.ShowDialog<bool?>(owner);
                 if (dialogResult == true)
                 {
-                    signResp.SignatureB64.Add(b.sigList[0]);
-                    signResp.SigningCert = b.signingCertB64;
+                    signResp.SignatureB64.Add(viewer.sigList[0]);
+                    signResp.SigningCert = viewer.signingCertB64;
                     resp.responses.Add(signResp);
                     return true;
                 }
@@ -352,8 +351,7 @@ public class BkuCmdStop : BaseCmdFinal
 {
     public override async Task<bool> run(Smartcard sc, BkuResp resp, Window owner)
     {
-        bool dialogResult = true;
-        return dialogResult;
+        return true;
     }
 }
 
